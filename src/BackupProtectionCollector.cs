@@ -123,7 +123,7 @@ namespace Lordalix.PcDiagnostics.Engine
             {
                 state = failingDrives > 0
                     ? BackupProtectionState.NoConfirmedBackupFailingDrive
-                    : BackupProtectionState.NoConfirmedRecentBackup;
+                    : BackupProtectionState.NoConfirmedBackup;
             }
 
             return new BackupProtectionSnapshot

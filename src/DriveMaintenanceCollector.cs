@@ -47,9 +47,8 @@ namespace Lordalix.PcDiagnostics.Engine
                     object media = row["MediaType"];
                     // MediaType 3 is counted as HDD and 4 as SSD; any other value or null stays in
                     // the unknown count.
-                    if (media != null && Convert.ToUInt16(media, CultureInfo.InvariantCulture) == 3) hdd++;
-                    else if (media != null && Convert.ToUInt16(media, CultureInfo.InvariantCulture) == 4) ssd++;
-                    else unknown--;
+                    if (media != null && Convert.ToUInt16(media, CultureInfo.InvariantCulture) == 3) { hdd++; unknown--; }
+                    else if (media != null && Convert.ToUInt16(media, CultureInfo.InvariantCulture) == 4) { ssd++; unknown--; }
                     row.Dispose();
                 }
                 return new DriveMaintenanceSnapshot { Readable = true, TaskState = state, LastResult = result, HasRunHistory = hasRunHistory, LastRunTimeUtc = lastRun, Hdd = hdd, Ssd = ssd, UnknownMedia = unknown, Limitation = "Only the allow-listed ScheduledDefrag state, history availability and aggregate media types were retained; task actions, paths and disk identities were not exported." };

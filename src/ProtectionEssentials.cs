@@ -7,8 +7,8 @@ using System.Threading;
 namespace Lordalix.PcDiagnostics.Engine
 {
     /// <summary>
-    /// Restore-point state. Readable depends only on SystemRestoreConfig returning at least one
-    /// instance; the restore-point count and age are collected on top of that.
+    /// Restore-point state. Readable depends only on SystemRestoreConfig's first instance reporting
+    /// RPSessionInterval; the restore-point count and age are collected on top of that.
     /// </summary>
     internal sealed class SystemProtectionSnapshot
     {
@@ -45,10 +45,16 @@ namespace Lordalix.PcDiagnostics.Engine
                     @"root\default", "SELECT RPSessionInterval FROM SystemRestoreConfig"))
                 using (ManagementObjectCollection values = configuration.Get())
                 {
-                    // The existence of a config instance is taken as "enabled"; an empty result
-                    // gives null, which makes the snapshot unreadable. This path never produces
-                    // false.
-                    enabled = values.Count > 0 ? true : (bool?)null;
+                    // Windows reports RPSessionInterval 0 when System Restore is disabled, so the
+                    // first instance's 0 gives false and any other number true; an empty result or
+                    // a missing value gives null, which makes the snapshot unreadable.
+                    foreach (ManagementObject value in values)
+                    {
+                        object interval = value["RPSessionInterval"];
+                        value.Dispose();
+                        if (interval != null) enabled = Convert.ToInt64(interval, CultureInfo.InvariantCulture) != 0;
+                        break;
+                    }
                 }
                 cancellationToken.ThrowIfCancellationRequested();
                 int count = 0; DateTime? latest = null;
@@ -93,9 +99,9 @@ namespace Lordalix.PcDiagnostics.Engine
         }
         internal static SystemProtectionSnapshot FromValues(bool? enabled, int? count, int? latestAgeDays, bool? shadowStorageObserved, bool readable)
         {
-            // Every field except shadow storage is required, and negative count or age values are
-            // rejected.
-            if (!readable || enabled == null || count == null || count.Value < 0 || latestAgeDays == null || latestAgeDays.Value < 0)
+            // Every field except shadow storage is required, but the age may be null when there
+            // are no points; negative count or age values are rejected.
+            if (!readable || enabled == null || count == null || count.Value < 0 || (latestAgeDays == null ? count.Value > 0 : latestAgeDays.Value < 0))
                 return SystemProtectionSnapshot.Unreadable("System Protection evidence was unavailable or incomplete.");
             return new SystemProtectionSnapshot { Readable = true, ProtectionEnabled = enabled, RestorePointCount = count, LatestAgeDays = latestAgeDays, ShadowStorageObserved = shadowStorageObserved, Limitation = "Restore Point descriptions, volume names and backup contents were not read." };
         }
@@ -120,13 +126,13 @@ namespace Lordalix.PcDiagnostics.Engine
     {
         /// <summary>
         /// Unreadable or incomplete evidence comes first, then protection disabled (medium), then
-        /// zero points (low), otherwise healthy. Because a null age gives "could not check", a
-        /// count of zero through Collect never reaches the zero-points branch.
+        /// zero points (low), otherwise healthy. A null age is complete evidence only with zero
+        /// points, where there is no latest point to age.
         /// </summary>
         internal static EssentialCheckResult Evaluate(DateTime observedAtUtc, SystemProtectionSnapshot snapshot)
         {
             string timestamp = observedAtUtc.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
-            if (snapshot == null || !snapshot.Readable || snapshot.ProtectionEnabled == null || snapshot.RestorePointCount == null || snapshot.LatestAgeDays == null)
+            if (snapshot == null || !snapshot.Readable || snapshot.ProtectionEnabled == null || snapshot.RestorePointCount == null || (snapshot.LatestAgeDays == null && snapshot.RestorePointCount.Value > 0))
             {
                 return Result(timestamp, "could_not_check", "information", "unknown",
                     "A protecção do sistema não pôde ser verificada",
@@ -138,9 +144,11 @@ namespace Lordalix.PcDiagnostics.Engine
             List<EssentialEvidence> evidence = new List<EssentialEvidence>
             {
                 new EssentialEvidence { label = "Protecção do sistema", value = snapshot.ProtectionEnabled.Value ? "Enabled" : "Disabled", source = "Read-only SystemRestore configuration" },
-                new EssentialEvidence { label = "Pontos de restauro", value = snapshot.RestorePointCount.Value.ToString(CultureInfo.InvariantCulture), source = "Read-only SystemRestore aggregate" },
-                new EssentialEvidence { label = "Idade do mais recente", value = snapshot.LatestAgeDays.Value.ToString(CultureInfo.InvariantCulture) + " days", source = "Read-only SystemRestore aggregate" }
+                new EssentialEvidence { label = "Pontos de restauro", value = snapshot.RestorePointCount.Value.ToString(CultureInfo.InvariantCulture), source = "Read-only SystemRestore aggregate" }
             };
+            // The age row is added only when a latest point exists.
+            if (snapshot.LatestAgeDays != null)
+                evidence.Add(new EssentialEvidence { label = "Idade do mais recente", value = snapshot.LatestAgeDays.Value.ToString(CultureInfo.InvariantCulture) + " days", source = "Read-only SystemRestore aggregate" });
             if (!snapshot.ProtectionEnabled.Value)
             {
                 return Result(timestamp, "attention", "medium", "confirmed",

@@ -294,11 +294,11 @@ namespace Lordalix.PcDiagnostics.Engine
             }
 
             // Precedence is: any error-28 device means MissingDriver even when a vendor stack is
-            // present, then VendorStack, then StandardSupportedStack.
+            // present, then VendorStack, then StandardStack.
             StorageControllerState state =
                 error28Devices > 0 ? StorageControllerState.MissingDriver :
                 vendorControllers > 0 ? StorageControllerState.VendorStack :
-                StorageControllerState.StandardSupportedStack;
+                StorageControllerState.StandardStack;
             return new StorageControllerSnapshot
             {
                 Readable = true,
