@@ -30,10 +30,11 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         /// <summary>Writes a WMI repository; single quotes stand for double quotes.</summary>
         protected static void Wmi(string json)
         {
-            string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".json");
-            File.WriteAllText(file, json.Replace('\'', '"'));
-            Environment.SetEnvironmentVariable("WMI_STUB_DATA", file);
+            File.WriteAllText(Repository, json.Replace('\'', '"'));
+            Environment.SetEnvironmentVariable("WMI_STUB_DATA", Repository);
         }
+
+        private static readonly string Repository = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".json");
 
         /// <summary>Sets a value, creating the key; the first key that did not exist yet is deleted at the end.</summary>
         protected void Set(RegistryKey hive, string path, string name, object value, RegistryValueKind kind = RegistryValueKind.Unknown)
@@ -42,7 +43,8 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             for (int cut = path.LastIndexOf('\\'); cut > 0 && !Exists(hive, path.Substring(0, cut)); cut = path.LastIndexOf('\\', cut - 1)) top = path.Substring(0, cut);
             if (!Exists(hive, top)) created.Add(new KeyValuePair<RegistryKey, string>(hive, top));
             using (RegistryKey key = hive.CreateSubKey(path))
-                if (name != null) key.SetValue(name, value, kind);
+                if (name != null && kind == RegistryValueKind.Unknown) key.SetValue(name, value);
+                else if (name != null) key.SetValue(name, value, kind);
         }
 
         private static bool Exists(RegistryKey hive, string path)
@@ -59,6 +61,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             foreach (KeyValuePair<RegistryKey, string> key in created) key.Key.DeleteSubKeyTree(key.Value, false);
             Environment.SetEnvironmentVariable("WMI_STUB_DATA", null);
+            File.Delete(Repository);
         }
     }
 }
