@@ -28,7 +28,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             Assert.Equal(new[] { 4, 3, 1, 2, 1 }, new[] { report.totalChecks, report.completedChecks, report.healthy, report.needsAttention, report.couldNotCheck });
             Assert.Equal("could_not_check", Check(report, "system_drive_space").outcome);
             Assert.Equal("Windows Update", Value(Check(report, "pending_restart"), "Restart marker"));
-            Assert.Equal(("attention", "medium"), (Check(report, "problem_devices").outcome, Check(report, "problem_devices").severity));
+            Assert.Equal(("attention", "medium"), Verdict(Check(report, "problem_devices")));
             Assert.Equal("Problem code 28", Value(Check(report, "problem_devices"), "Base System Device"));
             Assert.Equal("healthy", Check(report, "windows_update_configuration").outcome);
         }
@@ -38,8 +38,8 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             const long GiB = 1024L * 1024 * 1024;
             Func<long, long, EssentialCheckResult> drive = (free, total) => Check(EssentialCheckupRunner.Evaluate(DateTime.UtcNow, new SystemDriveObservation { Readable = true, Root = @"C:\", FreeBytes = free, TotalBytes = total }, null, null, null), "system_drive_space");
-            Assert.Equal(("attention", "high"), (drive(20 * GiB, 500 * GiB).outcome, drive(20 * GiB, 500 * GiB).severity));
-            Assert.Equal(("attention", "medium"), (drive(12 * GiB, 100 * GiB).outcome, drive(12 * GiB, 100 * GiB).severity));
+            Assert.Equal(("attention", "high"), Verdict(drive(20 * GiB, 500 * GiB)));
+            Assert.Equal(("attention", "medium"), Verdict(drive(12 * GiB, 100 * GiB)));
             Assert.Equal("healthy", drive(15 * GiB, 100 * GiB).outcome);
             Assert.Equal("could_not_check", drive(200 * GiB, 100 * GiB).outcome);
         }
@@ -52,7 +52,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             Set(Registry.LocalMachine, Policy, "AUOptions", 1);
             Set(Registry.LocalMachine, Services + "BITS", "Start", 4);
             EssentialCheckResult updates = Check(EssentialCheckupRunner.Run(DateTime.UtcNow), "windows_update_configuration");
-            Assert.Equal(("attention", "medium"), (updates.outcome, updates.severity));
+            Assert.Equal(("attention", "medium"), Verdict(updates));
             Assert.Equal(3, updates.evidence.Count);
             Assert.StartsWith("2 independent", updates.summary);
         }
@@ -73,7 +73,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Wmi(@"{'root\\cimv2':{'Win32_PnPEntity':[{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'PNPClass':'USB','Manufacturer':' Acme ','ConfigManagerErrorCode':10}]}}");
             EssentialCheckResult devices = Check(EssentialCheckupRunner.Run(DateTime.UtcNow), "problem_devices");
-            Assert.Equal(("attention", "high"), (devices.outcome, devices.severity));
+            Assert.Equal(("attention", "high"), Verdict(devices));
             Assert.Equal(6, devices.evidence.Count);
             Assert.Equal("1", Value(devices, "Additional devices"));
         }

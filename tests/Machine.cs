@@ -55,6 +55,8 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         /// <summary>Runs a check as the program does, through its table.</summary>
         internal static EssentialCheckResult Run(string id) { return PcDiagnosticsEngine.Checks[id](DateTime.UtcNow); }
 
+        internal static (string, string) Verdict(EssentialCheckResult result) { return (result.outcome, result.severity); }
+
         internal static string Value(EssentialCheckResult result, string label) { return result.evidence.Find(e => e.label == label)?.value; }
 
         public void Dispose()

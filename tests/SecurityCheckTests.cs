@@ -22,7 +22,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             Set(Registry.LocalMachine, Winlogon, "AutoAdminLogon", 1);
             Wmi(Accounts);
             EssentialCheckResult result = Run("account_hygiene");
-            Assert.Equal(("attention", "medium"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "medium"), Verdict(result));
             Assert.Equal(new[] { "3", "1", "1" }, new[] { Value(result, "Contas locais"), Value(result, "Contas desactivadas"), Value(result, "PasswordRequired=false") });
         }
 
@@ -43,7 +43,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Wmi(Products("{'displayName':'Contoso AV','productState':266240},{'displayName':'Fabrikam Shield','productState':397312},{'displayName':'Windows Defender','productState':397312}", "'RealTimeProtectionEnabled':true,'AMRunningMode':'Passive Mode'"));
             EssentialCheckResult result = Run("antivirus_overlap");
-            Assert.Equal(("attention", "high"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "high"), Verdict(result));
             Assert.Equal(new[] { "3", "2", "1" }, new[] { Value(result, "Produtos registados"), Value(result, "Protecção em tempo real activa"), Value(result, "Protecção em tempo real inactiva") });
         }
 
@@ -95,7 +95,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Wmi(@"{'root\\CIMV2\\Security\\MicrosoftVolumeEncryption':{'Win32_EncryptableVolume':[{'DriveLetter':'D:','VolumeStatus':1,'ProtectionStatus':1},{'DriveLetter':'C:','VolumeStatus':0,'ProtectionStatus':0}]}}");
             EssentialCheckResult result = Run("disk_encryption");
-            Assert.Equal(("attention", "high"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "high"), Verdict(result));
             Assert.Equal("Fully decrypted", Value(result, "Estado da encriptação"));
         }
 
@@ -107,7 +107,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Wmi(@"{'root\\CIMV2\\Security\\MicrosoftVolumeEncryption':{'Win32_EncryptableVolume':[" + volume + "]}}");
             EssentialCheckResult result = Run("disk_encryption");
-            Assert.Equal((outcome, severity), (result.outcome, result.severity));
+            Assert.Equal((outcome, severity), Verdict(result));
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Disks("{'HealthStatus':0},{'HealthStatus':1},{'HealthStatus':2}");
             EssentialCheckResult result = Run("drive_health");
-            Assert.Equal(("attention", "high"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "high"), Verdict(result));
         }
 
         [Theory]
@@ -28,7 +28,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Disks(disks);
             EssentialCheckResult result = Run("drive_health");
-            Assert.Equal((outcome, severity), (result.outcome, result.severity));
+            Assert.Equal((outcome, severity), Verdict(result));
         }
 
         [Fact]
@@ -48,7 +48,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         public void DriveMaintenanceStatesHistoryAndResultCodes(int state, int lastResult, bool history, string outcome, string severity)
         {
             EssentialCheckResult result = DriveMaintenanceRule.Evaluate(DateTime.UtcNow, DriveMaintenanceCollector.FromValues(true, state, lastResult, history, 1, 0, 0));
-            Assert.Equal((outcome, severity), (result.outcome, result.severity));
+            Assert.Equal((outcome, severity), Verdict(result));
         }
 
         [Fact]
@@ -57,7 +57,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             Set(Registry.LocalMachine, FileSystem, "NtfsDisableDeleteNotify", 1);
             Disks("{'MediaType':4},{'MediaType':3}");
             EssentialCheckResult result = Run("trim_state");
-            Assert.Equal(("attention", "medium"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "medium"), Verdict(result));
             Assert.Equal("Disabled", Value(result, "TRIM NTFS"));
         }
 
@@ -90,7 +90,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Controllers("iaStorVD");
             EssentialCheckResult result = Run("storage_controller");
-            Assert.Equal(("healthy", "information"), (result.outcome, result.severity));
+            Assert.Equal(("healthy", "information"), Verdict(result));
             Assert.Equal("VendorStack", Value(result, "Estado do controlador"));
         }
 
@@ -98,7 +98,8 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         public void StorageControllerMissingDriverAndAmbiguousPairings()
         {
             Controllers("stornvme", @",{'PNPDeviceID':'SCSI\\DISK\\1','PNPClass':'Storage','ConfigManagerErrorCode':28}");
-            Assert.Equal(("attention", "MissingDriver"), (Run("storage_controller").outcome, Value(Run("storage_controller"), "Estado do controlador")));
+            EssentialCheckResult missing = Run("storage_controller");
+            Assert.Equal(("attention", "MissingDriver"), (missing.outcome, Value(missing, "Estado do controlador")));
             Controllers("stornvme", @",{'PNPDeviceID':'PCI\\VEN_8086&DEV_467F\\3&1','Service':'storahci','PNPClass':'HDC','ConfigManagerErrorCode':0}");
             Assert.Equal("could_not_check", Run("storage_controller").outcome);
             Controllers("stornvme", "", @",{'PNPDeviceID':'PCI\\VEN_1022&DEV_7901\\3&2'}");

@@ -18,7 +18,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Cimv2("Win32_Battery", "{'DesignCapacity':50000,'FullChargeCapacity':35000}");
             EssentialCheckResult result = Run("battery_health");
-            Assert.Equal(("attention", "medium"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "medium"), Verdict(result));
             Assert.Equal("30.0%", Value(result, "Estimated wear"));
         }
 
@@ -57,7 +57,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Cimv2("Win32_PhysicalMemory", "{'Speed':3200,'ConfiguredClockSpeed':2666,'SMBIOSMemoryType':26},{'Speed':2933,'ConfiguredClockSpeed':2666,'SMBIOSMemoryType':26}");
             EssentialCheckResult result = Run("memory_channel");
-            Assert.Equal(("attention", "low"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "low"), Verdict(result));
             Assert.Equal("MultiModule", Value(result, "Arranjo agregado"));
         }
 
@@ -78,7 +78,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Wmi(@"{'root\\StandardCimv2':{'MSFT_NetAdapter':[{" + Ethernet + ",'MediaConnectState':1,'ReceiveLinkSpeed':1000000000,'TransmitLinkSpeed':100000000},{'HardwareInterface':false,'Virtual':true}]}}");
             EssentialCheckResult result = Run("network_link");
-            Assert.Equal(("attention", "low"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "low"), Verdict(result));
             Assert.Equal(new[] { "1", "1", "1" }, result.evidence.ConvertAll(e => e.value).ToArray());
         }
 
@@ -105,14 +105,14 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Paging("{'AutomaticManagedPagefile':false}", "", "");
             EssentialCheckResult result = Run("page_file");
-            Assert.Equal(("attention", "high"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "high"), Verdict(result));
         }
 
         [Fact]
         public void PageFileManualLimitAutomaticModeAndIncompleteEvidence()
         {
             Paging("{'AutomaticManagedPagefile':false}", "{'InitialSize':1024,'MaximumSize':1024}", "{'AllocatedBaseSize':1024}");
-            Assert.Equal(("attention", "medium"), (Run("page_file").outcome, Run("page_file").severity));
+            Assert.Equal(("attention", "medium"), Verdict(Run("page_file")));
             Paging("{'AutomaticManagedPagefile':false}", "{'InitialSize':2048,'MaximumSize':2048}", "{'AllocatedBaseSize':2048}");
             Assert.Equal("healthy", Run("page_file").outcome);
             Paging("{'AutomaticManagedPagefile':true}", "", "");
@@ -151,7 +151,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             ServiceStartupSnapshot snapshot = ServiceStartupCollector.FromObservations(entries, "/win", CancellationToken.None);
             Assert.Equal((20, 10), (snapshot.Delayed, snapshot.ThirdPartyDelayed));
             EssentialCheckResult result = ServiceStartupRule.Evaluate(DateTime.UtcNow, snapshot);
-            Assert.Equal(("attention", "low"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "low"), Verdict(result));
             snapshot = ServiceStartupCollector.FromObservations(entries.Skip(1).Concat(new[] { Delayed(@"\SystemRoot\System32\svchost.exe") }), "/win", CancellationToken.None);
             Assert.Equal(("healthy", 20, 9), (ServiceStartupRule.Evaluate(DateTime.UtcNow, snapshot).outcome, snapshot.Delayed, snapshot.ThirdPartyDelayed));
         }
@@ -173,7 +173,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             DateTime now = DateTime.UtcNow;
             Cimv2("Win32_OperatingSystem", "{'LocalDateTime':'" + Dmtf(now.AddDays(-2)) + "','LastBootUpTime':'" + Dmtf(now) + "'}");
             EssentialCheckResult result = Run("system_clock");
-            Assert.Equal(("attention", "high"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "high"), Verdict(result));
         }
 
         [Fact]
@@ -239,7 +239,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             foreach (string package in new[] { "Microsoft.WindowsStoreX_1.0.0.0_x64__8wekyb3d8bbwe", "Microsoft.WindowsCalculator_11.2.0.0_x64__8wekyb3d8bbwe", "Microsoft.WindowsCalculator_11.2.0.0_arm64__8wekyb3d8bbwe" })
                 Set(Registry.CurrentUser, Packages + package, null, null);
             EssentialCheckResult result = Run("app_package_integrity");
-            Assert.Equal(("attention", "low"), (result.outcome, result.severity));
+            Assert.Equal(("attention", "low"), Verdict(result));
             Assert.Equal(new[] { "7", "1", "6" }, result.evidence.ConvertAll(e => e.value).ToArray());
         }
 
@@ -264,7 +264,8 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         public void UserProfileNeedsPathAndEventsToAgree()
         {
             Func<bool, int, int, EssentialCheckResult> evaluate = (match, temporary, failures) => UserProfileRule.Evaluate(DateTime.UtcNow, UserProfileCollector.FromValues(true, match, true, temporary, failures));
-            Assert.Equal(("attention", "high", "Temporary"), (evaluate(false, 1, 2).outcome, evaluate(false, 1, 2).severity, Value(evaluate(false, 1, 2), "Estado do perfil")));
+            EssentialCheckResult temporary = evaluate(false, 1, 2);
+            Assert.Equal(("attention", "high", "Temporary"), (temporary.outcome, temporary.severity, Value(temporary, "Estado do perfil")));
             Assert.Equal("LoadFailed", Value(evaluate(false, 0, 1), "Estado do perfil"));
             Assert.Equal("could_not_check", evaluate(true, 1, 0).outcome);
             Assert.Equal("could_not_check", evaluate(false, 0, 0).outcome);
