@@ -25,8 +25,8 @@ internal static class MemoryChannelCollector {
     string type=Convert.ToString(m["SMBIOSMemoryType"],CultureInfo.InvariantCulture); if(first==null)first=type; else if(!string.Equals(first,type,StringComparison.OrdinalIgnoreCase))mixed=true; m.Dispose(); }
    if(count==0)return MemoryChannelSnapshot.Unknown("No complete memory modules were returned.");
    // Arrangement is "Unknown" for odd counts above one, e.g. 3 modules; 2, 4, 6 or 8 give
-   // "MultiModule". BelowRated stays null when either speed was never reported.
-   return new MemoryChannelSnapshot{Readable=true,Modules=count,Arrangement=count==1?"SingleModule":(count%2==0?"MultiModule":"Unknown"),Mixed=mixed,BelowRated=rated.HasValue&&configured.HasValue?(bool?)(configured.Value<rated.Value):null,Limitation="Only aggregate memory-channel evidence was retained; module identity and capacities were not exported."}; }
+   // "MultiModule". When either speed was never reported, FromValues makes the snapshot Unknown.
+   return FromValues(true,count,count==1?"SingleModule":(count%2==0?"MultiModule":"Unknown"),mixed,rated.HasValue&&configured.HasValue?(bool?)(configured.Value<rated.Value):null); }
   } catch(OperationCanceledException){return MemoryChannelSnapshot.Unknown("Memory collection was cancelled.");} catch(Exception){return MemoryChannelSnapshot.Unknown("Physical-memory evidence could not be read.");}
  }
  /// <summary>
@@ -34,8 +34,7 @@ internal static class MemoryChannelCollector {
  /// </summary>
  private static int? ToInt(object v){try{return v==null?(int?)null:Convert.ToInt32(v,CultureInfo.InvariantCulture);}catch{return null;}}
  /// <summary>
- /// Requires both Mixed and BelowRated to be known, unlike Collect, which can produce a null
- /// BelowRated.
+ /// Requires both Mixed and BelowRated to be known; Collect's modules come through here too.
  /// </summary>
  internal static MemoryChannelSnapshot FromValues(bool readable,int modules,string arrangement,bool? mixed,bool? below){ if(!readable||modules<1||modules>Cap||string.IsNullOrWhiteSpace(arrangement)||!mixed.HasValue||!below.HasValue)return MemoryChannelSnapshot.Unknown("Memory evidence was incomplete."); return new MemoryChannelSnapshot{Readable=true,Modules=modules,Arrangement=arrangement,Mixed=mixed,BelowRated=below,Limitation="Only aggregate memory-channel evidence was retained; module identity and capacities were not exported."}; }
 }

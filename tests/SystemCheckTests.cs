@@ -69,6 +69,8 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             Assert.Equal(("healthy", "Unknown", "Yes"), (result.outcome, Value(result, "Arranjo agregado"), Value(result, "Módulos mistos")));
             Cimv2("Win32_PhysicalMemory", string.Join(",", Enumerable.Repeat("{'Speed':3200,'ConfiguredClockSpeed':3200}", 9)));
             Assert.Equal("Memory inventory exceeded the bounded limit.", Run("memory_channel").limitation);
+            Cimv2("Win32_PhysicalMemory", "{'ConfiguredClockSpeed':2666,'SMBIOSMemoryType':26},{'ConfiguredClockSpeed':2666,'SMBIOSMemoryType':26}");
+            Assert.Equal("could_not_check", Run("memory_channel").outcome);
         }
 
         private const string Ethernet = "'HardwareInterface':true,'Virtual':false,'InterfaceType':6,'ConnectorPresent':true";
