@@ -23,7 +23,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Set(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired", null, null);
             UpdateServices(3);
-            Wmi(@"{'root\\cimv2':{'Win32_PnPEntity':[{'Name':'Base System Device','ConfigManagerErrorCode':28},{'Name':'Keyboard','ConfigManagerErrorCode':0}]}}");
+            Cimv2("Win32_PnPEntity", "{'Name':'Base System Device','ConfigManagerErrorCode':28},{'Name':'Keyboard','ConfigManagerErrorCode':0}");
             EssentialCheckupResult report = EssentialCheckupRunner.Run(DateTime.UtcNow);
             Assert.Equal(new[] { 4, 3, 1, 2, 1 }, new[] { report.totalChecks, report.completedChecks, report.healthy, report.needsAttention, report.couldNotCheck });
             Assert.Equal("could_not_check", Check(report, "system_drive_space").outcome);
@@ -71,7 +71,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         [Fact]
         public void ManyProblemDevicesAreListedUpToFiveAndAnyOtherCodeIsHigh()
         {
-            Wmi(@"{'root\\cimv2':{'Win32_PnPEntity':[{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'PNPClass':'USB','Manufacturer':' Acme ','ConfigManagerErrorCode':10}]}}");
+            Cimv2("Win32_PnPEntity", "{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'ConfigManagerErrorCode':28},{'PNPClass':'USB','Manufacturer':' Acme ','ConfigManagerErrorCode':10}");
             EssentialCheckResult devices = Check(EssentialCheckupRunner.Run(DateTime.UtcNow), "problem_devices");
             Assert.Equal(("attention", "high"), Verdict(devices));
             Assert.Equal(6, devices.evidence.Count);

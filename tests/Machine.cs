@@ -34,6 +34,9 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             Environment.SetEnvironmentVariable("WMI_STUB_DATA", Repository);
         }
 
+        /// <summary>Writes a repository that holds one root\cimv2 class.</summary>
+        protected static void Cimv2(string cls, string instances) { Wmi(@"{'root\\cimv2':{'" + cls + "':[" + instances + "]}}"); }
+
         private static readonly string Repository = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".json");
 
         /// <summary>Sets a value, creating the key; the first key that did not exist yet is deleted at the end.</summary>

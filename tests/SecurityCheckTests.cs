@@ -9,7 +9,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
     public class SecurityCheckTests : Machine
     {
         private const string Winlogon = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
-        private const string Accounts = @"{'root\\cimv2':{'Win32_UserAccount':[{'Disabled':true,'PasswordRequired':true},{'Disabled':false,'PasswordRequired':false},{'Disabled':false,'PasswordRequired':true}]}}";
+        private const string Accounts = "{'Disabled':true,'PasswordRequired':true},{'Disabled':false,'PasswordRequired':false},{'Disabled':false,'PasswordRequired':true}";
 
         private static string Products(string products, string defender = "'RealTimeProtectionEnabled':true,'AMRunningMode':'Normal'")
         {
@@ -20,7 +20,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         public void AccountHygieneFlagsAutomaticSignIn()
         {
             Set(Registry.LocalMachine, Winlogon, "AutoAdminLogon", 1);
-            Wmi(Accounts);
+            Cimv2("Win32_UserAccount", Accounts);
             EssentialCheckResult result = Run("account_hygiene");
             Assert.Equal(("attention", "medium"), Verdict(result));
             Assert.Equal(new[] { "3", "1", "1" }, new[] { Value(result, "Contas locais"), Value(result, "Contas desactivadas"), Value(result, "PasswordRequired=false") });
@@ -115,7 +115,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Set(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\CloudDomainJoin\JoinInfo\3F2A1B7C9D4E", "TenantId", "x");
             Set(Registry.LocalMachine, @"SOFTWARE\Microsoft\Enrollments\6B2C9E0A", "ProviderID", "MS DM Server");
-            Wmi(@"{'root\\cimv2':{'Win32_ComputerSystem':[{'PartOfDomain':true}]}}");
+            Cimv2("Win32_ComputerSystem", "{'PartOfDomain':true}");
             EssentialCheckResult result = Run("organisation_join");
             Assert.Equal("O Windows reporta gestão organizacional", result.title);
             Assert.Equal(new[] { "Registered", "Registered", "Registered" }, new[] { Value(result, "Registo cloud"), Value(result, "Domínio local"), Value(result, "Gestão MDM") });
@@ -126,9 +126,9 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         {
             Set(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\CloudDomainJoin\JoinInfo", null, null);
             Set(Registry.LocalMachine, @"SOFTWARE\Microsoft\Enrollments\6B2C9E0A", "ProviderID", " ");
-            Wmi(@"{'root\\cimv2':{'Win32_ComputerSystem':[{'Name':'PC'}]}}");
+            Cimv2("Win32_ComputerSystem", "{'Name':'PC'}");
             Assert.Equal("could_not_check", Run("organisation_join").outcome);
-            Wmi(@"{'root\\cimv2':{'Win32_ComputerSystem':[{'PartOfDomain':false}]}}");
+            Cimv2("Win32_ComputerSystem", "{'PartOfDomain':false}");
             EssentialCheckResult result = Run("organisation_join");
             Assert.Equal("Não foi observado registo organizacional", result.title);
             Assert.Equal("NotRegistered", Value(result, "Gestão MDM"));

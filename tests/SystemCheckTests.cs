@@ -9,7 +9,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
 {
     public class SystemCheckTests : Machine
     {
-        private static void Cimv2(string cls, string instances) { Wmi(@"{'root\\cimv2':{'" + cls + "':[" + instances + "]}}"); }
+        private const string Power = @"SYSTEM\CurrentControlSet\Control\Session Manager\Power";
 
         private static string Dmtf(DateTime utc) { return utc.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".000000+000"; }
 
@@ -36,7 +36,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         [Fact]
         public void FastStartupReportsADisabledSetting()
         {
-            Set(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\Power", "HiberbootEnabled", 0);
+            Set(Registry.LocalMachine, Power, "HiberbootEnabled", 0);
             EssentialCheckResult result = Run("fast_startup");
             Assert.Equal(("healthy", "Fast Startup is disabled"), (result.outcome, result.title));
         }
@@ -44,11 +44,11 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         [Fact]
         public void FastStartupTakesAnAbsentValueAsEnabledButNotAnOddOne()
         {
-            Set(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\Power", "HibernateEnabled", 1);
+            Set(Registry.LocalMachine, Power, "HibernateEnabled", 1);
             Assert.StartsWith("The value was absent", Run("fast_startup").summary);
-            Set(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\Power", "HiberbootEnabled", 2);
+            Set(Registry.LocalMachine, Power, "HiberbootEnabled", 2);
             Assert.Equal("could_not_check", Run("fast_startup").outcome);
-            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Control\Session Manager\Power");
+            Registry.LocalMachine.DeleteSubKeyTree(Power);
             Assert.Equal("The Fast Startup Registry key was unreadable.", Run("fast_startup").limitation);
         }
 
