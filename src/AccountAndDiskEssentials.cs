@@ -51,8 +51,8 @@ namespace Lordalix.PcDiagnostics.Engine
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(WinlogonPath, false))
                 using (RegistryKey pl = Registry.LocalMachine.OpenSubKey(PasswordlessPath, false))
                 {
-                    // The values are taken raw so that their type can be checked in FromValues; a
-                    // string-typed value makes the snapshot unreadable.
+                    // The values are taken raw so that their type can be checked in FromValues;
+                    // AutoAdminLogon is usually a string, "0" or "1".
                     auto = key == null ? null : key.GetValue("AutoAdminLogon", null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     passwordless = pl == null ? null : pl.GetValue("DevicePasswordLessBuildVersion", null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 }
@@ -63,7 +63,7 @@ namespace Lordalix.PcDiagnostics.Engine
                 cancellationToken.ThrowIfCancellationRequested();
                 try
                 {
-                    using (var search = new ManagementObjectSearcher("SELECT Disabled, PasswordRequired FROM Win32_UserAccount"))
+                    using (var search = new ManagementObjectSearcher("SELECT Disabled, PasswordRequired FROM Win32_UserAccount WHERE LocalAccount = 'True'"))
                     using (ManagementObjectCollection users = search.Get())
                     {
                         // Counters start at zero only once the query has returned a collection.
@@ -100,7 +100,7 @@ namespace Lordalix.PcDiagnostics.Engine
             if (!readable) return AccountHygieneSnapshot.Unreadable("Account hygiene evidence was unavailable.");
             bool? auto = ReadFlag(autoAdminLogon);
             bool? passwordless = ReadPasswordless(passwordlessBuild);
-            // The raw value is non-null but the parse failed, e.g. the string "1", or the DWORD 2
+            // The raw value is non-null but the parse failed, e.g. the string "yes", or the DWORD 2
             // for AutoAdminLogon.
             if ((autoAdminLogon != null && !auto.HasValue) || (passwordlessBuild != null && !passwordless.HasValue))
             {
@@ -113,8 +113,9 @@ namespace Lordalix.PcDiagnostics.Engine
         {
             if (raw == null) return null;
             int value;
-            // Only 0 and 1 are accepted as a flag; any other DWORD gives null, which the caller
-            // treats as unreadable.
+            // Only 0 and 1 are accepted as a flag, as a DWORD or as the usual string; any other
+            // value gives null, which the caller treats as unreadable.
+            if (raw is string) return (string)raw == "1" ? true : (string)raw == "0" ? false : (bool?)null;
             return WindowsEssentialEvidence.TryRegistryDword(raw, out value) && (value == 0 || value == 1) ? value == 1 : (bool?)null;
         }
 

@@ -9,7 +9,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
     public class SecurityCheckTests : Machine
     {
         private const string Winlogon = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
-        private const string Accounts = "{'Disabled':true,'PasswordRequired':true},{'Disabled':false,'PasswordRequired':false},{'Disabled':false,'PasswordRequired':true}";
+        private const string Accounts = "{'Disabled':true,'PasswordRequired':true,'LocalAccount':true},{'Disabled':false,'PasswordRequired':false,'LocalAccount':true},{'Disabled':false,'PasswordRequired':true,'LocalAccount':true},{'Disabled':true,'PasswordRequired':false,'LocalAccount':false}";
 
         private static string Products(string products, string defender = "'RealTimeProtectionEnabled':true,'AMRunningMode':'Normal'")
         {
@@ -27,7 +27,7 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
         }
 
         [Fact]
-        public void AccountHygieneKeepsItsVerdictWithoutAccountsButNotWithAStringFlag()
+        public void AccountHygieneKeepsItsVerdictWithoutAccountsAndReadsTheUsualStringFlag()
         {
             Set(Registry.LocalMachine, Winlogon, "AutoAdminLogon", 0);
             EssentialCheckResult withoutAccounts = Run("account_hygiene");
@@ -35,6 +35,8 @@ namespace Lordalix.PcDiagnostics.Engine.Tests
             Assert.Equal("Unknown", Value(withoutAccounts, "Contas locais"));
             Assert.Null(Value(withoutAccounts, "Contas desactivadas"));
             Set(Registry.LocalMachine, Winlogon, "AutoAdminLogon", "1", RegistryValueKind.String);
+            Assert.Equal("attention", Run("account_hygiene").outcome);
+            Set(Registry.LocalMachine, Winlogon, "AutoAdminLogon", "yes", RegistryValueKind.String);
             Assert.Equal("could_not_check", Run("account_hygiene").outcome);
         }
 
