@@ -170,9 +170,10 @@ namespace Lordalix.PcDiagnostics.Engine {
                         // the loop.
                         if (++total > Cap) { row.Dispose(); return DriveHealthSnapshot.Gap("Physical-disk inventory exceeded the bounded limit."); }
                         token.ThrowIfCancellationRequested();
-                        ushort status = System.Convert.ToUInt16(row["HealthStatus"], System.Globalization.CultureInfo.InvariantCulture);
+                        object health = row["HealthStatus"];
+                        ushort? status = health == null ? (ushort?)null : System.Convert.ToUInt16(health, System.Globalization.CultureInfo.InvariantCulture);
                         // HealthStatus 0, 1 and 2 are counted as healthy, warning and unhealthy.
-                        // Every other value is tallied as unknown rather than failing the read.
+                        // A missing or other value is tallied as unknown rather than failing the read.
                         if (status == 0) healthy++; else if (status == 1) warning++; else if (status == 2) bad++; else unknown++;
                         row.Dispose();
                     }
@@ -238,42 +239,42 @@ namespace Lordalix.PcDiagnostics.Engine {
             try {
                 bool? automatic = null; ulong maximum = 0, visibleMb = 0; int settings = 0, usage = 0;
                 using (var system = new System.Management.ManagementObjectSearcher("root\\cimv2", "SELECT AutomaticManagedPagefile FROM Win32_ComputerSystem"))
-                using (var rows = system.Get()) foreach (System.Management.ManagementObject row in rows) {
+                using (var rows = system.Get()) foreach (System.Management.ManagementObject row in rows) using (row) {
                     // Only the first Win32_ComputerSystem row sets the mode. Later rows are
                     // disposed and skipped.
-                    if (automatic.HasValue) { row.Dispose(); continue; }
+                    if (automatic.HasValue) continue;
                     token.ThrowIfCancellationRequested();
                     object value = row["AutomaticManagedPagefile"];
                     // A missing or non-bool mode fails the check, since the verdicts depend on
                     // knowing whether Windows manages the pagefile.
                     if (!(value is bool)) return PageFileSnapshot.Gap("Paging-file management mode had an invalid type.");
-                    automatic = (bool)value; row.Dispose();
+                    automatic = (bool)value;
                 }
                 using (var q = new System.Management.ManagementObjectSearcher("root\\cimv2", "SELECT InitialSize,MaximumSize FROM Win32_PageFileSetting"))
-                using (var rows = q.Get()) foreach (System.Management.ManagementObject row in rows) {
+                using (var rows = q.Get()) foreach (System.Management.ManagementObject row in rows) using (row) {
                     if (++settings > Cap) return PageFileSnapshot.Gap("Paging-file settings exceeded the bounded limit.");
                     token.ThrowIfCancellationRequested();
                     object value = row["MaximumSize"]; if (value == null) return PageFileSnapshot.Gap("Paging-file settings were incomplete.");
                     // Adds up the MaximumSize values of all setting entries, so the total is a sum
                     // across files, not the largest single one. A missing value fails the read
                     // rather than being counted as zero.
-                    maximum += System.Convert.ToUInt64(value, System.Globalization.CultureInfo.InvariantCulture); row.Dispose();
+                    maximum += System.Convert.ToUInt64(value, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 using (var q = new System.Management.ManagementObjectSearcher("root\\cimv2", "SELECT AllocatedBaseSize,CurrentUsage FROM Win32_PageFileUsage"))
-                using (var rows = q.Get()) foreach (System.Management.ManagementObject row in rows) {
+                using (var rows = q.Get()) foreach (System.Management.ManagementObject row in rows) using (row) {
                     // Only the rows are counted here; the selected size and usage columns are
                     // never read or kept.
                     if (++usage > Cap) return PageFileSnapshot.Gap("Paging-file usage exceeded the bounded limit.");
-                    token.ThrowIfCancellationRequested(); row.Dispose();
+                    token.ThrowIfCancellationRequested();
                 }
                 using (var q = new System.Management.ManagementObjectSearcher("root\\cimv2", "SELECT TotalVisibleMemorySize FROM Win32_OperatingSystem"))
-                using (var rows = q.Get()) foreach (System.Management.ManagementObject row in rows) {
+                using (var rows = q.Get()) foreach (System.Management.ManagementObject row in rows) using (row) {
                     token.ThrowIfCancellationRequested(); object value = row["TotalVisibleMemorySize"];
                     if (value == null) return PageFileSnapshot.Gap("Visible memory evidence was incomplete.");
                     // TotalVisibleMemorySize is in kilobytes, and integer division turns it into
                     // megabytes. For example, 16,777,216 KB gives 16,384 MB. Only the first row is
                     // used.
-                    visibleMb = System.Convert.ToUInt64(value, System.Globalization.CultureInfo.InvariantCulture) / 1024; row.Dispose(); break;
+                    visibleMb = System.Convert.ToUInt64(value, System.Globalization.CultureInfo.InvariantCulture) / 1024; break;
                 }
                 // Zero visible memory is treated as missing, because the manual-limit rule divides
                 // it by 8.

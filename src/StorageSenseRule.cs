@@ -22,9 +22,9 @@ namespace Lordalix.PcDiagnostics.Engine {
                 new EssentialEvidence { label="Downloads cleanup", value=snapshot.DownloadsEnabled ? "Enabled" : "Disabled", source=Source+"\\32" },
                 new EssentialEvidence { label="Downloads age", value=snapshot.DownloadsAgeDays.HasValue ? snapshot.DownloadsAgeDays.Value.ToString(CultureInfo.InvariantCulture)+" days" : "Not configured", source=Source+"\\512" }
             };
-            // An age of zero is not counted as a configured Downloads deadline and falls through
-            // to the general result. The master switch is not checked on this branch.
-            if (snapshot.DownloadsEnabled && snapshot.DownloadsAgeDays.HasValue && snapshot.DownloadsAgeDays.Value > 0) {
+            // An age of zero, or the master switch off, is not counted as a configured Downloads
+            // deadline and falls through to the general result.
+            if (snapshot.MasterEnabled && snapshot.DownloadsEnabled && snapshot.DownloadsAgeDays.HasValue && snapshot.DownloadsAgeDays.Value > 0) {
                 return Result(timestamp, "healthy", "healthy", "confirmed", "Storage Sense está configurado para limpeza automática", "A política do utilizador está legível; a limpeza de Downloads tem um prazo configurado.", "Isto descreve a política, não confirma que ficheiros foram removidos nem quanto espaço será libertado.", "Confirma em Definições > Sistema > Armazenamento > Storage Sense que o prazo de Downloads é intencional.", evidence);
             }
             // Every readable policy reports healthy. Only the title and summary change with the
