@@ -8,7 +8,7 @@ using System.Threading;
 namespace Lordalix.PcDiagnostics.Engine
 {
     /// <summary>Aggregate drive evidence only. No task path, action or physical-disk identity is exported.</summary>
-    internal sealed class DriveMaintenanceSnapshot { public bool Readable; public int TaskState; public int LastResult; public bool HasRunHistory; public DateTime? LastRunTimeUtc; public int Hdd, Ssd, UnknownMedia; public string Limitation; public static DriveMaintenanceSnapshot Gap(string l){ return new DriveMaintenanceSnapshot{ Readable=false, Limitation=l}; } }
+    internal sealed class DriveMaintenanceSnapshot { public bool Readable; public int TaskState; public int LastResult; public bool HasRunHistory; public DateTime? LastRunTimeUtc; public int Hdd, Ssd, UnknownMedia; public string Limitation; public static DriveMaintenanceSnapshot Gap(string limitation){ return new DriveMaintenanceSnapshot{ Readable=false, Limitation=limitation}; } }
 
     internal static class DriveMaintenanceCollector
     {
@@ -113,7 +113,7 @@ namespace Lordalix.PcDiagnostics.Engine
         {
             string ts = at.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
             var ev = new System.Collections.Generic.List<EssentialEvidence>();
-            if (s == null || !s.Readable) return R(ts, "could_not_check", "information", "unknown", "A manutenção dos discos não pôde ser verificada", "A tarefa agendada ou o inventário de media ficou desconhecido.", s == null ? "No evidence." : s.Limitation, "Nenhuma alteração foi feita.", new System.Collections.Generic.List<EssentialEvidence>{ new EssentialEvidence{ label="Disponibilidade da evidência", value="Unknown", source="Read-only Task Scheduler/Storage aggregate" } });
+            if (s == null || !s.Readable) return Result(ts, "could_not_check", "information", "unknown", "A manutenção dos discos não pôde ser verificada", "A tarefa agendada ou o inventário de media ficou desconhecido.", s == null ? "No evidence." : s.Limitation, "Nenhuma alteração foi feita.", new System.Collections.Generic.List<EssentialEvidence>{ new EssentialEvidence{ label="Disponibilidade da evidência", value="Unknown", source="Read-only Task Scheduler/Storage aggregate" } });
             ev.Add(new EssentialEvidence { label = "Estado da tarefa", value = s.TaskState.ToString(CultureInfo.InvariantCulture), source = "Allow-listed ScheduledDefrag task" });
             ev.Add(new EssentialEvidence { label = "Resultado anterior", value = s.LastResult.ToString(CultureInfo.InvariantCulture), source = "Allow-listed ScheduledDefrag task" });
             ev.Add(new EssentialEvidence { label = "Histórico de execução", value = s.HasRunHistory ? "Available" : "Unknown", source = "Allow-listed ScheduledDefrag task" });
@@ -122,20 +122,20 @@ namespace Lordalix.PcDiagnostics.Engine
             ev.Add(new EssentialEvidence { label = "Media desconhecido", value = s.UnknownMedia.ToString(CultureInfo.InvariantCulture), source = "MSFT_PhysicalDisk aggregate" });
             // State 0 is treated as uninterpretable, and state 1 as disabled. Checking order
             // matters: disabled is reported even when there is no run history.
-            if (s.TaskState == 0) return R(ts, "could_not_check", "information", "unknown", "O estado da manutenção é desconhecido", "O Task Scheduler não devolveu um estado interpretável.", s.Limitation, "Nenhuma alteração foi feita.", ev);
+            if (s.TaskState == 0) return Result(ts, "could_not_check", "information", "unknown", "O estado da manutenção é desconhecido", "O Task Scheduler não devolveu um estado interpretável.", s.Limitation, "Nenhuma alteração foi feita.", ev);
             // Severity is raised to medium only when at least one HDD was counted.
-            if (s.TaskState == 1) return R(ts, "attention", s.Hdd > 0 ? "medium" : "low", "confirmed", "A manutenção agendada está desligada", "A tarefa ScheduledDefrag está desactivada.", s.Limitation, "Revê a tarefa agendada se isto não for intencional.", ev);
-            if (!s.HasRunHistory) return R(ts, "could_not_check", "information", "unknown", "O histórico da manutenção não está disponível", "O estado existe, mas não há execução local válida para interpretar o resultado.", s.Limitation, "Nenhuma alteração foi feita.", ev);
+            if (s.TaskState == 1) return Result(ts, "attention", s.Hdd > 0 ? "medium" : "low", "confirmed", "A manutenção agendada está desligada", "A tarefa ScheduledDefrag está desactivada.", s.Limitation, "Revê a tarefa agendada se isto não for intencional.", ev);
+            if (!s.HasRunHistory) return Result(ts, "could_not_check", "information", "unknown", "O histórico da manutenção não está disponível", "O estado existe, mas não há execução local válida para interpretar o resultado.", s.Limitation, "Nenhuma alteração foi feita.", ev);
             // Negative values are HRESULTs with the failure bit set, so they are errors.
-            if (s.LastResult < 0) return R(ts, "attention", "medium", "confirmed", "A última manutenção reportou erro", "A tarefa allow-listed devolveu um HRESULT de erro.", s.Limitation, "Revê o estado do armazenamento; nenhuma tarefa foi iniciada.", ev);
+            if (s.LastResult < 0) return Result(ts, "attention", "medium", "confirmed", "A última manutenção reportou erro", "A tarefa allow-listed devolveu um HRESULT de erro.", s.Limitation, "Revê o estado do armazenamento; nenhuma tarefa foi iniciada.", ev);
             // Non-negative codes are healthy only if they are 0, fall in 0x41300–0x41308, or equal
             // 0x41325. Any other code is unknown.
-            if (s.LastResult != 0 && (s.LastResult < 0x00041300 || s.LastResult > 0x00041308) && s.LastResult != 0x00041325) return R(ts, "could_not_check", "information", "unknown", "O resultado da manutenção é desconhecido", "O código devolvido não está na lista de estados de sucesso conhecidos.", s.Limitation, "Nenhuma alteração foi feita.", ev);
-            return R(ts, "healthy", "healthy", "confirmed", "A manutenção agendada está disponível", "A tarefa está activa e reportou um estado de sucesso conhecido.", s.Limitation, "Nenhuma alteração é recomendada.", ev);
+            if (s.LastResult != 0 && (s.LastResult < 0x00041300 || s.LastResult > 0x00041308) && s.LastResult != 0x00041325) return Result(ts, "could_not_check", "information", "unknown", "O resultado da manutenção é desconhecido", "O código devolvido não está na lista de estados de sucesso conhecidos.", s.Limitation, "Nenhuma alteração foi feita.", ev);
+            return Result(ts, "healthy", "healthy", "confirmed", "A manutenção agendada está disponível", "A tarefa está activa e reportou um estado de sucesso conhecido.", s.Limitation, "Nenhuma alteração é recomendada.", ev);
         }
-        private static EssentialCheckResult R(string t, string o, string s, string c, string ti, string su, string l, string a, System.Collections.Generic.List<EssentialEvidence> e)
+        private static EssentialCheckResult Result(string timestamp, string outcome, string severity, string confidence, string title, string summary, string limitation, string action, System.Collections.Generic.List<EssentialEvidence> evidence)
         {
-            return new EssentialCheckResult { id = "drive_maintenance", area = "storage", outcome = o, severity = s, confidence = c, title = ti, summary = su, limitation = l, recommendedAction = a, observedAtUtc = t, evidence = e };
+            return new EssentialCheckResult { id = "drive_maintenance", area = "storage", outcome = outcome, severity = severity, confidence = confidence, title = title, summary = summary, limitation = limitation, recommendedAction = action, observedAtUtc = timestamp, evidence = evidence };
         }
     }
 }

@@ -153,7 +153,7 @@ namespace Lordalix.PcDiagnostics.Engine {
         public int Unhealthy;
         public int Unknown;
         public string Limitation;
-        public static DriveHealthSnapshot Gap(string l) { return new DriveHealthSnapshot { Readable = false, Limitation = l }; }
+        public static DriveHealthSnapshot Gap(string limitation) { return new DriveHealthSnapshot { Readable = false, Limitation = limitation }; }
     }
     internal static class DriveHealthCollector {
         private const int Cap = 32;
@@ -199,7 +199,7 @@ namespace Lordalix.PcDiagnostics.Engine {
             var e = new System.Collections.Generic.List<EssentialEvidence>();
             if (s == null || !s.Readable) {
                 e.Add(new EssentialEvidence { label = "Disponibilidade da evidência", value = "Unknown", source = "Read-only MSFT_PhysicalDisk aggregate" });
-                return R(t, "could_not_check", "information", "unknown", "A saúde dos discos não pôde ser verificada", "A evidência do Storage provider ficou desconhecida ou incompleta.", s == null ? "No evidence." : s.Limitation, "Nenhuma alteração foi feita.", e);
+                return Result(t, "could_not_check", "information", "unknown", "A saúde dos discos não pôde ser verificada", "A evidência do Storage provider ficou desconhecida ou incompleta.", s == null ? "No evidence." : s.Limitation, "Nenhuma alteração foi feita.", e);
             }
             e.Add(new EssentialEvidence { label = "Discos saudáveis", value = s.Healthy.ToString(System.Globalization.CultureInfo.InvariantCulture), source = "Read-only MSFT_PhysicalDisk aggregate" });
             e.Add(new EssentialEvidence { label = "Discos em aviso", value = s.Warning.ToString(System.Globalization.CultureInfo.InvariantCulture), source = "Read-only aggregate" });
@@ -207,15 +207,15 @@ namespace Lordalix.PcDiagnostics.Engine {
             e.Add(new EssentialEvidence { label = "Estado desconhecido", value = s.Unknown.ToString(System.Globalization.CultureInfo.InvariantCulture), source = "Read-only aggregate" });
             // Checks run from worst to least bad, so one unhealthy disk decides the verdict even
             // if other disks report warning or unknown.
-            if (s.Unhealthy > 0) return R(t, "attention", "high", "confirmed", "Foi reportado um disco não saudável", "O Storage provider reportou pelo menos um estado Unhealthy; isto não é uma previsão física de falha.", s.Limitation, "Faz uma cópia de segurança e confirma o estado no Windows ou com o fabricante.", e);
-            if (s.Warning > 0) return R(t, "attention", "medium", "confirmed", "Foi reportado um aviso de saúde do disco", "O Storage provider reportou pelo menos um estado Warning.", s.Limitation, "Confirma o estado no Windows; nenhuma reparação foi executada.", e);
+            if (s.Unhealthy > 0) return Result(t, "attention", "high", "confirmed", "Foi reportado um disco não saudável", "O Storage provider reportou pelo menos um estado Unhealthy; isto não é uma previsão física de falha.", s.Limitation, "Faz uma cópia de segurança e confirma o estado no Windows ou com o fabricante.", e);
+            if (s.Warning > 0) return Result(t, "attention", "medium", "confirmed", "Foi reportado um aviso de saúde do disco", "O Storage provider reportou pelo menos um estado Warning.", s.Limitation, "Confirma o estado no Windows; nenhuma reparação foi executada.", e);
             // Unknown states are checked only after unhealthy and warning, so they lower
             // confidence only when nothing worse was reported.
-            if (s.Unknown > 0) return R(t, "could_not_check", "information", "unknown", "A saúde de parte dos discos é desconhecida", "Nem todos os estados devolvidos eram reconhecíveis.", s.Limitation, "Nenhuma alteração foi feita.", e);
-            return R(t, "healthy", "healthy", "confirmed", "Os discos reportam estado saudável", "Todos os estados reconhecidos foram Healthy.", s.Limitation, "Nenhuma alteração é recomendada.", e);
+            if (s.Unknown > 0) return Result(t, "could_not_check", "information", "unknown", "A saúde de parte dos discos é desconhecida", "Nem todos os estados devolvidos eram reconhecíveis.", s.Limitation, "Nenhuma alteração foi feita.", e);
+            return Result(t, "healthy", "healthy", "confirmed", "Os discos reportam estado saudável", "Todos os estados reconhecidos foram Healthy.", s.Limitation, "Nenhuma alteração é recomendada.", e);
         }
-        private static EssentialCheckResult R(string t, string o, string s, string c, string ti, string su, string l, string a, System.Collections.Generic.List<EssentialEvidence> e) {
-            return new EssentialCheckResult { id = "drive_health", area = "storage", outcome = o, severity = s, confidence = c, title = ti, summary = su, limitation = l, recommendedAction = a, observedAtUtc = t, evidence = e };
+        private static EssentialCheckResult Result(string timestamp, string outcome, string severity, string confidence, string title, string summary, string limitation, string action, System.Collections.Generic.List<EssentialEvidence> evidence) {
+            return new EssentialCheckResult { id = "drive_health", area = "storage", outcome = outcome, severity = severity, confidence = confidence, title = title, summary = summary, limitation = limitation, recommendedAction = action, observedAtUtc = timestamp, evidence = evidence };
         }
     }
     /// <summary>
@@ -230,7 +230,7 @@ namespace Lordalix.PcDiagnostics.Engine {
         public ulong VisibleMemoryMb;
         public bool HasZeroZeroEntry;
         public string Limitation;
-        public static PageFileSnapshot Gap(string l) { return new PageFileSnapshot { Readable = false, Limitation = l }; }
+        public static PageFileSnapshot Gap(string limitation) { return new PageFileSnapshot { Readable = false, Limitation = limitation }; }
     }
     internal static class PageFileCollector {
         private const int Cap = 32;
@@ -295,7 +295,7 @@ namespace Lordalix.PcDiagnostics.Engine {
             var e = new System.Collections.Generic.List<EssentialEvidence>();
             if (s == null || !s.Readable) {
                 e.Add(new EssentialEvidence { label = "Disponibilidade da evidência", value = "Unknown", source = "Read-only paging WMI aggregate" });
-                return R(t, "could_not_check", "information", "unknown", "A memória virtual não pôde ser verificada", "A evidência do pagefile ficou desconhecida ou incompleta.", s == null ? "No evidence." : s.Limitation, "Nenhuma alteração foi feita.", e);
+                return Result(t, "could_not_check", "information", "unknown", "A memória virtual não pôde ser verificada", "A evidência do pagefile ficou desconhecida ou incompleta.", s == null ? "No evidence." : s.Limitation, "Nenhuma alteração foi feita.", e);
             }
             e.Add(new EssentialEvidence { label = "Gestão automática", value = s.AutomaticManaged ? "On" : "Off", source = "Win32_ComputerSystem aggregate" });
             e.Add(new EssentialEvidence { label = "Entradas configuradas", value = s.Settings.ToString(System.Globalization.CultureInfo.InvariantCulture), source = "Win32_PageFileSetting aggregate" });
@@ -305,19 +305,19 @@ namespace Lordalix.PcDiagnostics.Engine {
             // "Off" requires manual mode, no zero-zero entry, no settings and no file in use. Any
             // pagefile observed in use prevents this verdict.
             if (!s.AutomaticManaged && !s.HasZeroZeroEntry && s.Settings == 0 && s.Usage == 0)
-                return R(t, "attention", "high", "confirmed", "A memória virtual está desligada", "Não há pagefile configurado nem observado em uso com a gestão automática desligada.", s.Limitation, "Volta a activar a gestão automática do pagefile nas definições do Windows.", e);
+                return Result(t, "attention", "high", "confirmed", "A memória virtual está desligada", "Não há pagefile configurado nem observado em uso com a gestão automática desligada.", s.Limitation, "Volta a activar a gestão automática do pagefile nas definições do Windows.", e);
             // The limit counts as too low when the summed maximum is below one eighth of visible
             // memory. For example, with 16,384 MB visible the threshold is 2,048 MB, so a 1,024 MB
             // maximum triggers it and 2,048 MB does not. Because of integer division, below 8 MB
             // visible the threshold is 0 and this never fires.
             if (!s.AutomaticManaged && !s.HasZeroZeroEntry && s.Settings > 0 && s.MaximumMb > 0 && s.MaximumMb < s.VisibleMemoryMb / 8)
-                return R(t, "attention", "medium", "confirmed", "O limite manual de memória virtual é muito baixo", "O máximo configurado é inferior a um oitavo da memória visível.", s.Limitation, "Revê a configuração e considera devolver a gestão ao Windows.", e);
+                return Result(t, "attention", "medium", "confirmed", "O limite manual de memória virtual é muito baixo", "O máximo configurado é inferior a um oitavo da memória visível.", s.Limitation, "Revê a configuração e considera devolver a gestão ao Windows.", e);
             // Every case not matched above, including automatic management, is reported as
             // healthy.
-            return R(t, "healthy", "healthy", "confirmed", "A configuração de memória virtual está dentro do esperado", "Não foi observado um limite manual extremo nem uma configuração desligada sem pagefile.", s.Limitation, "Nenhuma alteração é recomendada.", e);
+            return Result(t, "healthy", "healthy", "confirmed", "A configuração de memória virtual está dentro do esperado", "Não foi observado um limite manual extremo nem uma configuração desligada sem pagefile.", s.Limitation, "Nenhuma alteração é recomendada.", e);
         }
-        private static EssentialCheckResult R(string t, string o, string s, string c, string ti, string su, string l, string a, System.Collections.Generic.List<EssentialEvidence> e) {
-            return new EssentialCheckResult { id = "page_file", area = "memory", outcome = o, severity = s, confidence = c, title = ti, summary = su, limitation = l, recommendedAction = a, observedAtUtc = t, evidence = e };
+        private static EssentialCheckResult Result(string timestamp, string outcome, string severity, string confidence, string title, string summary, string limitation, string action, System.Collections.Generic.List<EssentialEvidence> evidence) {
+            return new EssentialCheckResult { id = "page_file", area = "memory", outcome = outcome, severity = severity, confidence = confidence, title = title, summary = summary, limitation = limitation, recommendedAction = action, observedAtUtc = timestamp, evidence = evidence };
         }
     }
     internal sealed class SystemClockSnapshot {
@@ -326,6 +326,6 @@ namespace Lordalix.PcDiagnostics.Engine {
         public DateTime? NewestReferenceUtc;
         public string Reference;
         public string Limitation;
-        public static SystemClockSnapshot Gap(string l) { return new SystemClockSnapshot { Readable = false, Limitation = l }; }
+        public static SystemClockSnapshot Gap(string limitation) { return new SystemClockSnapshot { Readable = false, Limitation = limitation }; }
     }
 }

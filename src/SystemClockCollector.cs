@@ -70,7 +70,7 @@ namespace Lordalix.PcDiagnostics.Engine
             {
                 var ev = new System.Collections.Generic.List<EssentialEvidence>();
                 ev.Add(new EssentialEvidence { label = "Relógio local", value = s.CurrentUtc.ToString("o", CultureInfo.InvariantCulture), source = "Win32_OperatingSystem.LocalDateTime" });
-                return R(at.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture), "could_not_check", "information", "unknown", "A referência temporal local não está disponível", "Sem uma referência local válida não é possível concluir se o relógio está correcto.", s.Limitation, "Confirma manualmente a data e hora do Windows.", ev);
+                return Result(at.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture), "could_not_check", "information", "unknown", "A referência temporal local não está disponível", "Sem uma referência local válida não é possível concluir se o relógio está correcto.", s.Limitation, "Confirma manualmente a data e hora do Windows.", ev);
             }
             return Evaluate(at, s);
         }
@@ -82,7 +82,7 @@ namespace Lordalix.PcDiagnostics.Engine
             if (s == null || !s.Readable || s.CurrentUtc == default(DateTime))
             {
                 ev.Add(new EssentialEvidence { label = "Disponibilidade da evidência", value = "Unknown", source = "Read-only local clock aggregate" });
-                return R(ts, "could_not_check", "information", "unknown", "O relógio do sistema não pôde ser verificado", "A evidência local do relógio ficou desconhecida ou incompleta.", s == null ? "No evidence." : s.Limitation, "Nenhuma alteração foi feita.", ev);
+                return Result(ts, "could_not_check", "information", "unknown", "O relógio do sistema não pôde ser verificado", "A evidência local do relógio ficou desconhecida ou incompleta.", s == null ? "No evidence." : s.Limitation, "Nenhuma alteração foi feita.", ev);
             }
             ev.Add(new EssentialEvidence { label = "Relógio local", value = s.CurrentUtc.ToString("o", CultureInfo.InvariantCulture), source = "Win32_OperatingSystem.LocalDateTime" });
             if (s.NewestReferenceUtc.HasValue)
@@ -93,18 +93,18 @@ namespace Lordalix.PcDiagnostics.Engine
                 TimeSpan delta = s.CurrentUtc - s.NewestReferenceUtc.Value;
                 // Only a clock more than 24 hours behind a local timestamp counts as a confirmed
                 // fault, since a reference can never lie in the future.
-                if (delta.TotalHours < -24) return R(ts, "attention", "high", "confirmed", "O relógio parece estar atrás da evidência local", "O relógio local está mais de 24 horas atrás de um timestamp local mais recente; isto é uma contradição material.", s.Limitation, "Confirma manualmente a data e hora do Windows; nenhuma alteração foi feita.", ev);
+                if (delta.TotalHours < -24) return Result(ts, "attention", "high", "confirmed", "O relógio parece estar atrás da evidência local", "O relógio local está mais de 24 horas atrás de um timestamp local mais recente; isto é uma contradição material.", s.Limitation, "Confirma manualmente a data e hora do Windows; nenhuma alteração foi feita.", ev);
                 // Being far ahead of boot time is normal after long uptime, so it is reported as
                 // inconclusive, not as a fault.
-                if (delta.TotalHours > 24) return R(ts, "could_not_check", "information", "unknown", "A evidência temporal é inconsistente", "O relógio está muito à frente da referência local; o registo pode estar desactualizado e não permite concluir uma falha.", s.Limitation, "Confirma manualmente a data e hora e a origem dos registos.", ev);
+                if (delta.TotalHours > 24) return Result(ts, "could_not_check", "information", "unknown", "A evidência temporal é inconsistente", "O relógio está muito à frente da referência local; o registo pode estar desactualizado e não permite concluir uma falha.", s.Limitation, "Confirma manualmente a data e hora e a origem dos registos.", ev);
             }
             // Also reached when there is no reference at all; the delta window is only applied
             // when one exists.
-            return R(ts, "healthy", "healthy", "confirmed", "O relógio local está dentro do intervalo observado", "Não foi observada uma contradição material entre o relógio e a referência local disponível.", s.Limitation, "Nenhuma alteração é recomendada.", ev);
+            return Result(ts, "healthy", "healthy", "confirmed", "O relógio local está dentro do intervalo observado", "Não foi observada uma contradição material entre o relógio e a referência local disponível.", s.Limitation, "Nenhuma alteração é recomendada.", ev);
         }
-        private static EssentialCheckResult R(string t, string o, string s, string c, string ti, string su, string l, string a, System.Collections.Generic.List<EssentialEvidence> e)
+        private static EssentialCheckResult Result(string timestamp, string outcome, string severity, string confidence, string title, string summary, string limitation, string action, System.Collections.Generic.List<EssentialEvidence> evidence)
         {
-            return new EssentialCheckResult { id = "system_clock", area = "system", outcome = o, severity = s, confidence = c, title = ti, summary = su, limitation = l, recommendedAction = a, observedAtUtc = t, evidence = e };
+            return new EssentialCheckResult { id = "system_clock", area = "system", outcome = outcome, severity = severity, confidence = confidence, title = title, summary = summary, limitation = limitation, recommendedAction = action, observedAtUtc = timestamp, evidence = evidence };
         }
     }
 }
