@@ -153,24 +153,23 @@ namespace Lordalix.PcDiagnostics.Engine
             // value to false.
             evidence.Add(new EssentialEvidence { label = "Auto sign-in", value = snapshot.AutoAdminLogon == true ? "Enabled" : "Not enabled", source = "Read-only Winlogon policy" });
             evidence.Add(new EssentialEvidence { label = "Contas locais", value = snapshot.AccountCount == null ? "Unknown" : snapshot.AccountCount.Value.ToString(CultureInfo.InvariantCulture), source = "Read-only Win32_UserAccount aggregate" });
-            List<EssentialEvidence> c = evidence;
             // Optional rows are added only when their value is known, so the number of evidence
             // rows depends on the enumeration succeeding.
-            if (snapshot.DisabledAccountCount != null) c.Add(new EssentialEvidence { label = "Contas desactivadas", value = snapshot.DisabledAccountCount.Value.ToString(CultureInfo.InvariantCulture), source = "Read-only Win32_UserAccount aggregate" });
-            if (snapshot.PasswordNotRequiredCount != null) c.Add(new EssentialEvidence { label = "PasswordRequired=false", value = snapshot.PasswordNotRequiredCount.Value.ToString(CultureInfo.InvariantCulture), source = "Read-only Win32_UserAccount aggregate" });
-            if (snapshot.PasswordlessConfigured != null) c.Add(new EssentialEvidence { label = "Passwordless sign-in", value = snapshot.PasswordlessConfigured.Value ? "Configured" : "Not configured", source = "Read-only Windows policy" });
+            if (snapshot.DisabledAccountCount != null) evidence.Add(new EssentialEvidence { label = "Contas desactivadas", value = snapshot.DisabledAccountCount.Value.ToString(CultureInfo.InvariantCulture), source = "Read-only Win32_UserAccount aggregate" });
+            if (snapshot.PasswordNotRequiredCount != null) evidence.Add(new EssentialEvidence { label = "PasswordRequired=false", value = snapshot.PasswordNotRequiredCount.Value.ToString(CultureInfo.InvariantCulture), source = "Read-only Win32_UserAccount aggregate" });
+            if (snapshot.PasswordlessConfigured != null) evidence.Add(new EssentialEvidence { label = "Passwordless sign-in", value = snapshot.PasswordlessConfigured.Value ? "Configured" : "Not configured", source = "Read-only Windows policy" });
             if (snapshot.AutoAdminLogon == true)
             {
                 return Result(timestamp, "attention", "medium", "confirmed", "O início de sessão automático está activo",
                     "O Windows reporta uma configuração de início de sessão automático; nenhum nome de conta foi recolhido.",
                     "Esta leitura não expõe nem valida credenciais e não altera a política.",
-                    "Revê a política de início de sessão automático e remove-a apenas se não for intencional.", c);
+                    "Revê a política de início de sessão automático e remove-a apenas se não for intencional.", evidence);
             }
             return Result(timestamp, "healthy", "healthy", "confirmed",
                 "As definições observáveis das contas estão legíveis",
                 "Foram lidos apenas estados agregados; passwordless e PasswordRequired=false são informativos.",
                 "A leitura não prova a força das palavras-passe nem cobre credenciais externas ou políticas de domínio futuras.",
-                "Nenhuma alteração é recomendada por esta verificação.", c);
+                "Nenhuma alteração é recomendada por esta verificação.", evidence);
         }
 
         private static EssentialCheckResult Result(string timestamp, string outcome, string severity, string confidence,

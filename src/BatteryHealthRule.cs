@@ -32,7 +32,7 @@ namespace Lordalix.PcDiagnostics.Engine {
             }
             // Example: design 50000 and full 35000 gives (1 - 0.7) * 100 = 30.0% wear, which
             // reaches the attention threshold.
-            double wear = (1.0 - (double)full.Value / (double)design.Value) * 100.0;
+            double wear = (1.0 - (double)full.Value / design.Value) * 100.0;
             List<EssentialEvidence> evidence = new List<EssentialEvidence> {
                 new EssentialEvidence { label="Design capacity", value=design.Value.ToString(CultureInfo.InvariantCulture)+" mWh", source="Read-only Win32_Battery.DesignCapacity" },
                 new EssentialEvidence { label="Full-charge capacity", value=full.Value.ToString(CultureInfo.InvariantCulture)+" mWh", source="Read-only Win32_Battery.FullChargeCapacity" },

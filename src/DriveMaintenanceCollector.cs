@@ -91,8 +91,7 @@ namespace Lordalix.PcDiagnostics.Engine
                 DateTime parsed;
                 if (raw is DateTime) parsed = (DateTime)raw;
                 else if (raw == null || !DateTime.TryParse(Convert.ToString(raw, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out parsed)) return false;
-                DateTime value = parsed;
-                return value > DateTime.MinValue && value.Year > 1900 && value <= DateTime.UtcNow.AddMinutes(5);
+                return parsed > DateTime.MinValue && parsed.Year > 1900 && parsed <= DateTime.UtcNow.AddMinutes(5);
             }
             catch { }
             return false;
