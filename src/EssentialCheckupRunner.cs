@@ -351,7 +351,7 @@ namespace Lordalix.PcDiagnostics.Engine
             if (observation == null || observation.ReadableSources < observation.ExpectedSources)
             {
                 int readable = observation == null ? 0 : observation.ReadableSources;
-                int expected = observation == null ? 6 : observation.ExpectedSources;
+                int expected = observation == null ? UpdateConfigurationObservation.RequiredSourceCount : observation.ExpectedSources;
                 return EvidenceGap(
                     "windows_update_configuration",
                     "windows",

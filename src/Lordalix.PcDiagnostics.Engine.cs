@@ -102,7 +102,7 @@ namespace Lordalix.PcDiagnostics.Engine {
             if (value is byte vByte) return vByte;
             if (value is ushort vUShort) return vUShort;
             if (value is uint vUInt) return vUInt;
-            if (value is ulong vULongText) return vULongText;
+            if (value is ulong vULong) return vULong;
             if (value is sbyte vSByte && vSByte >= 0) return (ulong)vSByte;
             if (value is short vShort && vShort >= 0) return (ulong)vShort;
             if (value is int vInt && vInt >= 0) return (ulong)vInt;
